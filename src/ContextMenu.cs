@@ -6,7 +6,6 @@ using Mono.Cecil;
 using System.Windows;
 using System.Windows.Controls;
 using HexILEditor.Controls;
-using ICSharpCode.NRefactory.CSharp;
 
 namespace HexILEditor
 {
