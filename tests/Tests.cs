@@ -33,9 +33,9 @@ namespace Tests
 			string text = "text";
 			try {
 				switch (n) {
-					case 0: text += n; break;
+					case 0: while (n < 2) text += n++; break;
 					case 1: throw new InvalidOperationException();
-					case 2: for (int i = 0; i < n; i++) text += i; break;
+					case 2: for (int i = 0; i < n; i++) text += $"{i},{i},{i},{i},{i},{i},{i},{i},{i},{i},{i},{i}"; break;
 				}
 			} catch (InvalidOperationException e) {
 				text = e.Message;
@@ -74,6 +74,17 @@ namespace Tests
 
 		static T Find<T>(Control parent) where T : Control =>
 			parent.Controls.OfType<T>().FirstOrDefault() ?? parent.Controls.Cast<Control>().Select(Find<T>).FirstOrDefault(c => c != null);
+
+		/// <summary>
+		/// A body's instructions and handlers, with instructions named by their index.
+		/// </summary>
+		static string Describe(MethodBody body)
+		{
+			var list = body.Instructions.ToList();
+			Func<object, object> at = o => o is Instruction[] ? string.Join(",", ((Instruction[])o).Select(i => list.IndexOf(i))) : o is Instruction ? list.IndexOf((Instruction)o) : o;
+			return string.Join("\n", list.Select(i => i.OpCode + " " + at(i.Operand)).Concat(body.ExceptionHandlers
+				.Select(h => $"{h.HandlerType} {at(h.TryStart)} {at(h.TryEnd)} {at(h.HandlerStart)} {at(h.HandlerEnd)} {h.CatchType}")));
+		}
 
 		static void Click(Form form, string button) => form.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
 
@@ -156,6 +167,7 @@ namespace Tests
 			});
 			dialog.ShowDialog();
 			Assert.Equal(opened, editor.Object);
+			Assert.Equal(Describe(Reread(method).Body), Describe(method.Body));
 			Assert.Equal(0x3, opened[1] >> 4);
 			using (var pe = new PEReader(File.OpenRead(method.Module.FullyQualifiedName))) {
 				var il = System.Reflection.Metadata.PEReaderExtensions.GetMethodBody(pe, method.RVA).GetILBytes();
@@ -192,17 +204,19 @@ namespace Tests
 		[Fact]
 		public void ILSaveKeepsLabelsAndMembersAndRefusesALineItCannotRead()
 		{
-			Func<MethodBody, string> describe = body => string.Join("\n", body.Instructions) + string.Join("\n", body.ExceptionHandlers
-				.Select(h => $"{h.HandlerType} {h.TryStart.Offset} {h.TryEnd.Offset} {h.HandlerStart.Offset} {h.HandlerEnd.Offset} {h.CatchType}"));
 			var method = Copy("Mixed");
-			string before = describe(method.Body);
-			Answer(null, f => Click(f, "Save"), f => f.DialogResult = DialogResult.OK);
-			new EditCode(method, method.Module.Assembly).ShowDialog();
-			Assert.Equal(before, describe(Reread(method).Body));
-
-			var file = File.ReadAllBytes(method.Module.FullyQualifiedName);
+			var expected = Reread(method).Body;
+			expected.Instructions.Insert(0, Instruction.Create(OpCodes.Nop));
 			var dialog = new EditCode(method, method.Module.Assembly);
 			var box = Find<TextBox>(dialog);
+			box.Text = "IL_new: nop\r\n" + box.Text;
+			Answer(null, f => Click(f, "Save"), f => f.DialogResult = DialogResult.OK);
+			dialog.ShowDialog();
+			Assert.Equal(Describe(expected), Describe(Reread(method).Body));
+
+			var file = File.ReadAllBytes(method.Module.FullyQualifiedName);
+			dialog = new EditCode(method, method.Module.Assembly);
+			box = Find<TextBox>(dialog);
 			box.Text = box.Text.Replace("ldstr", "ldstrr");
 			Form message = null;
 			Answer(null, f => Click(f, "Save"), f => { message = f; f.Close(); }, f => f.Close());
