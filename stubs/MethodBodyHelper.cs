@@ -31,6 +31,7 @@ namespace Mono.Cecil.Cil
 			}
 			Func<Instruction, int> at = i => i == null ? size : offsets[i];
 			Dictionary<int, string> strings = null;
+			Dictionary<string, uint> typeSpecs = null;
 			var stream = new MemoryStream();
 			var writer = new BinaryWriter(stream);
 			if (size < 64 && body.MaxStackSize <= 8 && !body.HasVariables && !body.HasExceptionHandlers) {
@@ -96,7 +97,8 @@ namespace Mono.Cecil.Cil
 						break;
 					default:
 						var generic = operand as GenericParameter;
-						writer.Write(generic == null ? ((IMetadataTokenProvider)operand).MetadataToken.ToUInt32() : TypeSpecToken(method.Module, generic));
+						if (generic != null) typeSpecs = typeSpecs ?? TypeSpecs(method.Module);
+						writer.Write(generic == null ? ((IMetadataTokenProvider)operand).MetadataToken.ToUInt32() : TypeSpecToken(typeSpecs, generic));
 						break;
 				}
 			}
@@ -287,16 +289,27 @@ namespace Mono.Cecil.Cil
 		/// Cecil reads the TypeSpec of a generic parameter as the parameter itself: its token in IL is
 		/// the TypeSpec row whose signature is VAR or MVAR and the parameter's position.
 		/// </summary>
-		static uint TypeSpecToken(ModuleDefinition module, GenericParameter parameter)
+		static uint TypeSpecToken(Dictionary<string, uint> typeSpecs, GenericParameter parameter)
 		{
 			var signature = new[] { (byte)(parameter.Type == GenericParameterType.Method ? 0x1E : 0x13), (byte)parameter.Position };
+			uint token;
+			if (!typeSpecs.TryGetValue(BitConverter.ToString(signature), out token))
+				throw new InvalidOperationException("No TypeSpec in the file for " + parameter);
+			return token;
+		}
+
+		/// <summary>
+		/// The tokens of the module's TypeSpec rows by their signatures, read from its file.
+		/// </summary>
+		static Dictionary<string, uint> TypeSpecs(ModuleDefinition module)
+		{
+			var typeSpecs = new Dictionary<string, uint>();
 			using (var pe = new PEReader(File.OpenRead(module.FullyQualifiedName))) {
 				var reader = pe.GetMetadataReader();
-				for (int row = 1; row <= reader.GetTableRowCount(TableIndex.TypeSpec); row++)
-					if (reader.GetBlobBytes(reader.GetTypeSpecification(MetadataTokens.TypeSpecificationHandle(row)).Signature).SequenceEqual(signature))
-						return 0x1B000000u | (uint)row;
+				for (int row = reader.GetTableRowCount(TableIndex.TypeSpec); row > 0; row--)
+					typeSpecs[BitConverter.ToString(reader.GetBlobBytes(reader.GetTypeSpecification(MetadataTokens.TypeSpecificationHandle(row)).Signature))] = 0x1B000000u | (uint)row;
 			}
-			throw new InvalidOperationException("No TypeSpec in the file for " + parameter);
+			return typeSpecs;
 		}
 
 		/// <summary>
