@@ -55,6 +55,7 @@ namespace Tests
 	{
 		public void ClickAt(int x, int y) => OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
 		public void Type(char c) => OnKeyPress(new KeyPressEventArgs(c));
+		public void ReleaseAt(int x, int y) => OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
 	}
 
 	public class Tests
@@ -185,6 +186,9 @@ namespace Tests
 			Assert.Equal(new byte[] { 0x00, 0xF0, 0x34 }, editor.Object);
 			editor.Type('a');
 			Assert.Equal(new byte[] { 0x00, 0xF0, 0xA4 }, editor.Object);
+			editor.ReleaseAt(112, 200);
+			editor.ContextMenuStrip.Items[0].PerformClick();
+			Assert.Equal("A4 ", Clipboard.GetText());
 		}
 
 		[Fact]

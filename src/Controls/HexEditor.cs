@@ -254,8 +254,10 @@ namespace HexILEditor.Controls
 		{
 			if (selStart != -1 && selEnd != -1) {
 				var streamByte = this.Object as byte[];
-				int first = Math.Min(selStart, selEnd);
-				int last = Math.Max(selStart, selEnd);
+				// A drag past the data copies only the bytes that the selection covers.
+				int first = Math.Max(Math.Min(selStart, selEnd), 0);
+				int last = Math.Min(Math.Max(selStart, selEnd), streamByte.Length - 1);
+				if (first > last) return;
 				byte[] selectedbytes = new byte[last - first + 1];
 				Buffer.BlockCopy(streamByte, first, selectedbytes, 0, last - first + 1);
 				StringBuilder stringBuilder = new StringBuilder();
