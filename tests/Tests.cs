@@ -90,6 +90,20 @@ namespace Tests
 		static void Click(Form form, string button) => form.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
 
 		/// <summary>
+		/// Confirms the Save of a dialog shown on its own whose write fails, and checks that the
+		/// file is left as it was.
+		/// </summary>
+		static void SaveFails(Form dialog, string path)
+		{
+			var file = File.ReadAllBytes(path);
+			dialog.Show();
+			Answer(dialog, f => f.DialogResult = DialogResult.OK);
+			Assert.ThrowsAny<ArgumentException>(() => Click(dialog, "Save"));
+			dialog.Close();
+			Assert.Equal(file, File.ReadAllBytes(path));
+		}
+
+		/// <summary>
 		/// Hands the next form that comes on top to the first step and the forms after it to the
 		/// others, each from a WinForms timer of its own: Mono does not tick a timer again while its
 		/// Tick runs, as it does while a step's click shows a modal form.
@@ -152,6 +166,13 @@ namespace Tests
 			Answer(null, f => Click(f, "Save"), f => f.DialogResult = DialogResult.OK);
 			Assert.Equal(DialogResult.OK, dialog.ShowDialog());
 			Assert.Contains(Reread(method).Body.Instructions, i => i.OpCode == OpCodes.Ldc_I4_2);
+
+			// A branch to the end of the body reads, but Cecil cannot write it.
+			dialog = new BaseDialog(method);
+			bytes = (byte[])Find<HexEditor>(dialog).Object;
+			bytes[1] = 0x2B;
+			bytes[2] = 0x00;
+			SaveFails(dialog, method.Module.FullyQualifiedName);
 		}
 
 		[Fact]
@@ -227,6 +248,12 @@ namespace Tests
 			Assert.NotEqual(DialogResult.OK, dialog.ShowDialog());
 			Assert.Equal("Information", message.Text);
 			Assert.Equal(file, File.ReadAllBytes(method.Module.FullyQualifiedName));
+
+			// An argument is no token: the line reads, but Cecil cannot write it.
+			dialog = new EditCode(method, method.Module.Assembly);
+			box = Find<TextBox>(dialog);
+			box.Text = "IL_token: ldtoken n\r\nIL_pop: pop\r\n" + box.Text;
+			SaveFails(dialog, method.Module.FullyQualifiedName);
 		}
 	}
 }

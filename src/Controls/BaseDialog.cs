@@ -189,9 +189,12 @@ namespace HexILEditor.Controls
 					// written, or the old body would be saved.
 					MethodBodyHelper.FromBytes(internalMethodDefinition, etr.Object as byte[]);
 					assem = internalMethodDefinition.Module.Assembly;
-					// The file is deleted first so Write creates it anew at the same path.
+					// The assembly is written out whole before the file is deleted, so a write that
+					// fails leaves the file as it was.
+					var written = new System.IO.MemoryStream();
+					assem.Write(written);
 					System.IO.File.Delete(path);
-					assem.Write(path);
+					System.IO.File.WriteAllBytes(path, written.ToArray());
 					
 					this.DialogResult = DialogResult.OK;
 				   

@@ -133,8 +133,10 @@ namespace HexILEditor.Controls
 				handler.FilterStart = bounds[i][4];
 			}
 			string path = Path.GetFullPath(internalAssembly.MainModule.FullyQualifiedName);
+			var written = new MemoryStream();
+			internalAssembly.Write(written);
 			File.Delete(path);
-			internalAssembly.Write(path);
+			File.WriteAllBytes(path, written.ToArray());
 			this.DialogResult = DialogResult.OK;
 		}
 
