@@ -11,7 +11,7 @@ namespace HexILEditor.Controls
 		/// <summary>
 		/// Hex edits the two-digit column, Char edits the text column.
 		/// </summary>
-		private enum EditMode : int
+		private enum EditMode
 		{
 			Hex, Char, None
 		}
@@ -72,7 +72,6 @@ namespace HexILEditor.Controls
 				
 				//Draw Background Color
 				e.Graphics.Clear(Color.Black);
-				var fmt = new StringFormat();
 				
 				//////////DrawMainWindow/////////
 				int offset = vs.Value * 16;
@@ -95,16 +94,16 @@ namespace HexILEditor.Controls
 								// When one byte is selected for editing, only the nibble that will
 								// change is highlighted: left digit or right digit.
 								if (canEdit && mode != EditMode.Char && isLeft) {
-									e.Graphics.FillRectangle(Brushes.DimGray, new RectangleF((float)(70 + i * 20 - 1), (float)(5 + j * 15), 10f, 15f));
+									e.Graphics.FillRectangle(Brushes.DimGray, new RectangleF(70 + i * 20 - 1, 5 + j * 15, 10f, 15f));
 								}
 								else if (canEdit && mode != EditMode.Char) {
-									e.Graphics.FillRectangle(Brushes.DimGray, new RectangleF((float)(70 + i * 20 + 8), (float)(5 + j * 15), 10f, 15f));
+									e.Graphics.FillRectangle(Brushes.DimGray, new RectangleF(70 + i * 20 + 8, 5 + j * 15, 10f, 15f));
 								}
-								else if ((offset + i + j * 16) >= selStart && (offset + i + j * 16) <= selEnd) {
-									e.Graphics.FillRectangle(Brushes.DimGray, new RectangleF((float)(70 + i * 20 - 2), (float)(5 + j * 15), 20f, 15f));
+								else {
+									e.Graphics.FillRectangle(Brushes.DimGray, new RectangleF(70 + i * 20 - 2, 5 + j * 15, 20f, 15f));
 								}
 							}
-							e.Graphics.DrawString(array[offset + i + j * 16].ToString("x2").ToUpper(),Font, Brushes.White, new PointF((float)(70 + i * 20), (float)(5 + j * 15)));
+							e.Graphics.DrawString(array[offset + i + j * 16].ToString("x2").ToUpper(),Font, Brushes.White, new PointF(70 + i * 20, 5 + j * 15));
 						}
 					}
 				}
@@ -116,14 +115,14 @@ namespace HexILEditor.Controls
 						
 						if (offset + i + j * 16 < array.Length) {
 							if ((offset + i + j * 16) >= selStart && (offset + i + j * 16) <= selEnd) {
-								e.Graphics.FillRectangle(Brushes.DimGray, new RectangleF((float)(410 + i * 8 + 2), (float)(5 + j * 15), 8f, 15f));
+								e.Graphics.FillRectangle(Brushes.DimGray, new RectangleF(410 + i * 8 + 2, 5 + j * 15, 8f, 15f));
 							}
 							// Bytes of 32 and below are shown as a dot, so space is also a dot.
 							if (array[offset + i + j * 16] > 32) {
-								e.Graphics.DrawString(((char) array[offset + i + j * 16]) + "", Font, Brushes.White, new PointF((float)(410 + i * 8), (float)(5 + j * 15)));
+								e.Graphics.DrawString(((char) array[offset + i + j * 16]) + "", Font, Brushes.White, new PointF(410 + i * 8, 5 + j * 15));
 							}
 							else {
-								e.Graphics.DrawString(".", Font, Brushes.White, new PointF((float)(410 + i * 8), (float)(5 + j * 15)));
+								e.Graphics.DrawString(".", Font, Brushes.White, new PointF(410 + i * 8, 5 + j * 15));
 							}
 						}
 					}
