@@ -66,9 +66,7 @@ namespace HexILEditor.Controls
 		
 		private byte[] MakeByteArray(MethodDefinition metod)
 		{
-			byte[] bArray = MethodBodyHelper.ToBytes(metod);
-			
-			return bArray;
+			return MethodBodyHelper.ToBytes(metod);
 		}
 			
 		private uint Crc32(byte[] array) {
