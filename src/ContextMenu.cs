@@ -80,7 +80,7 @@ namespace HexILEditor
 	[ExportContextMenuEntry(Header = "ILEditor")]
 	sealed class ILEditor :  IContextMenuEntry
 	{
-		MethodDefinition metodToHexEditor = null;
+		MethodDefinition metodToILEditor = null;
 		#region IContextMenuEntry Members
 
 
@@ -117,14 +117,14 @@ namespace HexILEditor
 		{
 			if (context.SelectedTreeNodes == null) return;
 			
-			metodToHexEditor = null;
+			metodToILEditor = null;
 			
 			foreach (IMemberTreeNode node in context.SelectedTreeNodes) {
 				if (node.Member is Mono.Cecil.MethodDefinition ) {
 					
-					metodToHexEditor = node.Member as Mono.Cecil.MethodDefinition;
+					metodToILEditor = node.Member as Mono.Cecil.MethodDefinition;
 					// The IL dialog also receives the assembly that declares the method.
-					HexILEditor.Controls.EditCode dialog = new HexILEditor.Controls.EditCode(metodToHexEditor,metodToHexEditor.DeclaringType.Module.Assembly);
+					HexILEditor.Controls.EditCode dialog = new HexILEditor.Controls.EditCode(metodToILEditor,metodToILEditor.DeclaringType.Module.Assembly);
 					dialog.ShowDialog();
 					
 					return;
